@@ -622,9 +622,11 @@ namespace VideoCapture
                 Padding = new Padding(10, 4, 10, 6), Margin = new Padding(0, 4, 0, 6),
                 MinimumSize = new Size(560, 0),
             };
+            // Docked to the top, not filled: Mono sizes an auto-size group by its filled child and it
+            // grows on every layout.
             inner = new FlowLayoutPanel
             {
-                Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 FlowDirection = FlowDirection.TopDown, WrapContents = false,
             };
             g.Controls.Add(inner);
@@ -1594,7 +1596,7 @@ namespace VideoCapture
                 return;
             }
             // Only reached when neither environment switch above returned.
-            string news = await UpdateCheck.NewerVersionAsync();
+            string news = await UpdateCheck.DailyAsync();
             if (news != null && !IsDisposed) Ui.ShowNewVersion(this, news);
         }
 

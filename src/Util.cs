@@ -34,7 +34,11 @@ namespace VideoCapture
     /// Combined factor for one control: monitor DPI over 96, times Scale. For example, 144 DPI with
     /// Scale 1 gives 1.5.
     /// </summary>
-    public static float K(Control c) { return c.DeviceDpi / 96f * Scale; }
+    public static float K(Control c)
+    {
+      // Control.DeviceDpi is missing from Mono; the screen's DPI is read through GDI+ instead.
+      using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) return g.DpiX / 96f * Scale;
+    }
 
     public static PictureBox LogoBox(ToolTip tip, int height)
     {
@@ -269,6 +273,57 @@ namespace VideoCapture
         }
       }
       catch { return null; } // 인터넷이 없거나 느려도 프로그램은 그대로 쓴다
+    }
+  }
+
+  // 화면 찍기 모드 — IZ_SHOT 에 배율(1 ~ 2)을 주면 창을 정한 크기 × 배율로 왼쪽 위에 연다
+  internal static class Shot
+  {
+    public static readonly bool On = Environment.GetEnvironmentVariable("IZ_SHOT") != null;
+
+    public static float ReadScale()
+    {
+      float k;
+      // Anything unreadable or outside 1..2 gives 1.
+      if (!On || !float.TryParse(Environment.GetEnvironmentVariable("IZ_SHOT"), NumberStyles.Float, CultureInfo.InvariantCulture, out k)) return 1f;
+      return k >= 1f && k <= 2f ? k : 1f;
+    }
+
+    public static void Attach(Form f, Size design)
+    {
+      if (!On) return;
+      f.StartPosition = FormStartPosition.Manual;
+      f.Location = Point.Empty;
+      f.ClientSize = new Size((int)(design.Width * Ui.Scale), (int)(design.Height * Ui.Scale));
+    }
+  }
+
+  // 시간 글자 ↔ 초: "1:00", "00:01:00", "75", "0:01:02.5"
+  internal static class TimeText
+  {
+    public static double? Parse(string text)
+    {
+      string[] parts = (text ?? "").Trim().Split(':');
+      if (parts.Length > 3 || parts[0].Length == 0) return null;
+      double sec = 0;
+      for (int i = 0; i < parts.Length; i++)
+      {
+        double v;
+        if (!double.TryParse(parts[i].Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out v)) return null;
+        // Minutes and seconds after a larger unit stay under 60.
+        if (i > 0 && v >= 60) return null;
+        sec = sec * 60 + v;
+      }
+      return sec;
+    }
+
+    // 00:12:00, 소수까지면 00:00:00.00 (모자란 자리는 버린다)
+    public static string Format(double sec, bool subsecond)
+    {
+      long cs = (long)Math.Floor(Math.Max(0, sec) * 100 + 1e-6);
+      long s = cs / 100;
+      string t = string.Format("{0:00}:{1:00}:{2:00}", s / 3600, s / 60 % 60, s % 60);
+      return subsecond ? t + "." + (cs % 100).ToString("00") : t;
     }
   }
 }

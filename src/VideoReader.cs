@@ -9,6 +9,9 @@ using System.Threading;
 
 namespace VideoCapture
 {
+  // 못 여는 까닭 (None = 열림)
+  internal enum VideoErrorKind { None, Read, NoVideo, Unsupported, Codec, Hevc, Vp9, Av1 }
+
   // ── 재생할 수 있는 까닭이 붙은 오류 경로: 재생과 체크에 공통으로 쓴다
   internal class VideoException : Exception
   {
@@ -434,19 +437,19 @@ namespace VideoCapture
           MF.Release(s);
           Marshal.ThrowExceptionForHR(rhr);
         }
-        if ((sf & (int)MF.ReaderFlags.ERROR) != 0)
+        if ((sf & MF.READERF_ERROR) != 0)
         {
           MF.Release(s);
           throw new VideoException(VideoErrorKind.Read, "읽기 실패: 동영상이 깨져 있음");
         }
         // Frame size can change mid-stream. The buffer geometry must be refreshed before this
         // sample is converted.
-        if ((sf & (int)MF.ReaderFlags.CURRENTMEDIATYPECHANGED) != 0)
+        if ((sf & MF.READERF_CURRENTMEDIATYPECHANGED) != 0)
           UpdateSize();
         
         if (s == null)
         {
-          if ((sf & (int)MF.ReaderFlags.ENDOFSTREAM) != 0) return null;
+          if ((sf & MF.READERF_ENDOFSTREAM) != 0) return null;
           continue;
         }
         long dur;

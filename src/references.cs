@@ -49,9 +49,9 @@ namespace VideoCapture
         /// Special stream indices are DWORDs above int range, so they are stored as their negative
         /// int bit patterns.
         /// </summary>
-        public const int FIRST_VIDEO_STREAM = unchecked((int)0xFFFFFFFC);
-        public const int ALL_STREAMS = unchecked((int)0xFFFFFFFE);
-        public const int MEDIASOURCE = unchecked((int)0xFFFFFFFF);
+        public const int MF_SOURCE_READER_FIRST_VIDEO_STREAM = unchecked((int)0xFFFFFFFC);
+        public const int MF_SOURCE_READER_ALL_STREAMS = unchecked((int)0xFFFFFFFE);
+        public const int MF_SOURCE_READER_MEDIASOURCE = unchecked((int)0xFFFFFFFF);
 
         public const int READERF_ERROR = 0x1;
         public const int READERF_ENDOFSTREAM = 0x2;
@@ -221,5 +221,172 @@ namespace VideoCapture
             }
             catch { return false; }
         }
+    }
+
+    // Media Foundation 의 COM 입구들 — 메서드 순서는 Windows SDK 헤더 그대로
+    [ComImport, Guid("2cd2d921-c447-44a7-a13c-4adabfc247e3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFAttributes
+    {
+        [PreserveSig] int GetItem(ref Guid key, IntPtr value);
+        [PreserveSig] int GetItemType(ref Guid key, out int type);
+        [PreserveSig] int CompareItem(ref Guid key, IntPtr value, out bool result);
+        [PreserveSig] int Compare(IMFAttributes theirs, int matchType, out bool result);
+        [PreserveSig] int GetUINT32(ref Guid key, out int value);
+        [PreserveSig] int GetUINT64(ref Guid key, out long value);
+        [PreserveSig] int GetDouble(ref Guid key, out double value);
+        [PreserveSig] int GetGUID(ref Guid key, out Guid value);
+        [PreserveSig] int GetStringLength(ref Guid key, out int length);
+        [PreserveSig] int GetString(ref Guid key, IntPtr value, int size, out int length);
+        [PreserveSig] int GetAllocatedString(ref Guid key, out IntPtr value, out int length);
+        [PreserveSig] int GetBlobSize(ref Guid key, out int size);
+        [PreserveSig] int GetBlob(ref Guid key, IntPtr buf, int bufSize, out int blobSize);
+        [PreserveSig] int GetAllocatedBlob(ref Guid key, out IntPtr buf, out int size);
+        [PreserveSig] int GetUnknown(ref Guid key, ref Guid riid, out IntPtr obj);
+        [PreserveSig] int SetItem(ref Guid key, IntPtr value);
+        [PreserveSig] int DeleteItem(ref Guid key);
+        [PreserveSig] int DeleteAllItems();
+        [PreserveSig] int SetUINT32(ref Guid key, int value);
+        [PreserveSig] int SetUINT64(ref Guid key, long value);
+        [PreserveSig] int SetDouble(ref Guid key, double value);
+        [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
+        [PreserveSig] int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+        [PreserveSig] int SetBlob(ref Guid key, IntPtr buf, int size);
+        [PreserveSig] int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
+        [PreserveSig] int LockStore();
+        [PreserveSig] int UnlockStore();
+        [PreserveSig] int GetCount(out int count);
+        [PreserveSig] int GetItemByIndex(int index, out Guid key, IntPtr value);
+        [PreserveSig] int CopyAllItems(IMFAttributes dest);
+    }
+
+    /// <summary>
+    /// COM interop gives a derived interface no slots of its base, so IMFAttributes' 30 methods
+    /// are listed again before the media type's own.
+    /// </summary>
+    [ComImport, Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFMediaType
+    {
+        [PreserveSig] int GetItem(ref Guid key, IntPtr value);
+        [PreserveSig] int GetItemType(ref Guid key, out int type);
+        [PreserveSig] int CompareItem(ref Guid key, IntPtr value, out bool result);
+        [PreserveSig] int Compare(IMFAttributes theirs, int matchType, out bool result);
+        [PreserveSig] int GetUINT32(ref Guid key, out int value);
+        [PreserveSig] int GetUINT64(ref Guid key, out long value);
+        [PreserveSig] int GetDouble(ref Guid key, out double value);
+        [PreserveSig] int GetGUID(ref Guid key, out Guid value);
+        [PreserveSig] int GetStringLength(ref Guid key, out int length);
+        [PreserveSig] int GetString(ref Guid key, IntPtr value, int size, out int length);
+        [PreserveSig] int GetAllocatedString(ref Guid key, out IntPtr value, out int length);
+        [PreserveSig] int GetBlobSize(ref Guid key, out int size);
+        [PreserveSig] int GetBlob(ref Guid key, IntPtr buf, int bufSize, out int blobSize);
+        [PreserveSig] int GetAllocatedBlob(ref Guid key, out IntPtr buf, out int size);
+        [PreserveSig] int GetUnknown(ref Guid key, ref Guid riid, out IntPtr obj);
+        [PreserveSig] int SetItem(ref Guid key, IntPtr value);
+        [PreserveSig] int DeleteItem(ref Guid key);
+        [PreserveSig] int DeleteAllItems();
+        [PreserveSig] int SetUINT32(ref Guid key, int value);
+        [PreserveSig] int SetUINT64(ref Guid key, long value);
+        [PreserveSig] int SetDouble(ref Guid key, double value);
+        [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
+        [PreserveSig] int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+        [PreserveSig] int SetBlob(ref Guid key, IntPtr buf, int size);
+        [PreserveSig] int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
+        [PreserveSig] int LockStore();
+        [PreserveSig] int UnlockStore();
+        [PreserveSig] int GetCount(out int count);
+        [PreserveSig] int GetItemByIndex(int index, out Guid key, IntPtr value);
+        [PreserveSig] int CopyAllItems(IMFAttributes dest);
+        [PreserveSig] int GetMajorType(out Guid major);
+        [PreserveSig] int IsCompressedFormat(out bool compressed);
+        [PreserveSig] int IsEqual(IMFMediaType type, out int flags);
+        [PreserveSig] int GetRepresentation(Guid representation, out IntPtr data);
+        [PreserveSig] int FreeRepresentation(Guid representation, IntPtr data);
+    }
+
+    [ComImport, Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFSample
+    {
+        [PreserveSig] int GetItem(ref Guid key, IntPtr value);
+        [PreserveSig] int GetItemType(ref Guid key, out int type);
+        [PreserveSig] int CompareItem(ref Guid key, IntPtr value, out bool result);
+        [PreserveSig] int Compare(IMFAttributes theirs, int matchType, out bool result);
+        [PreserveSig] int GetUINT32(ref Guid key, out int value);
+        [PreserveSig] int GetUINT64(ref Guid key, out long value);
+        [PreserveSig] int GetDouble(ref Guid key, out double value);
+        [PreserveSig] int GetGUID(ref Guid key, out Guid value);
+        [PreserveSig] int GetStringLength(ref Guid key, out int length);
+        [PreserveSig] int GetString(ref Guid key, IntPtr value, int size, out int length);
+        [PreserveSig] int GetAllocatedString(ref Guid key, out IntPtr value, out int length);
+        [PreserveSig] int GetBlobSize(ref Guid key, out int size);
+        [PreserveSig] int GetBlob(ref Guid key, IntPtr buf, int bufSize, out int blobSize);
+        [PreserveSig] int GetAllocatedBlob(ref Guid key, out IntPtr buf, out int size);
+        [PreserveSig] int GetUnknown(ref Guid key, ref Guid riid, out IntPtr obj);
+        [PreserveSig] int SetItem(ref Guid key, IntPtr value);
+        [PreserveSig] int DeleteItem(ref Guid key);
+        [PreserveSig] int DeleteAllItems();
+        [PreserveSig] int SetUINT32(ref Guid key, int value);
+        [PreserveSig] int SetUINT64(ref Guid key, long value);
+        [PreserveSig] int SetDouble(ref Guid key, double value);
+        [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
+        [PreserveSig] int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+        [PreserveSig] int SetBlob(ref Guid key, IntPtr buf, int size);
+        [PreserveSig] int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
+        [PreserveSig] int LockStore();
+        [PreserveSig] int UnlockStore();
+        [PreserveSig] int GetCount(out int count);
+        [PreserveSig] int GetItemByIndex(int index, out Guid key, IntPtr value);
+        [PreserveSig] int CopyAllItems(IMFAttributes dest);
+        [PreserveSig] int GetSampleFlags(out int flags);
+        [PreserveSig] int SetSampleFlags(int flags);
+        [PreserveSig] int GetSampleTime(out long time);
+        [PreserveSig] int SetSampleTime(long time);
+        [PreserveSig] int GetSampleDuration(out long duration);
+        [PreserveSig] int SetSampleDuration(long duration);
+        [PreserveSig] int GetBufferCount(out int count);
+        [PreserveSig] int GetBufferByIndex(int index, out IMFMediaBuffer buffer);
+        [PreserveSig] int ConvertToContiguousBuffer(out IMFMediaBuffer buffer);
+        [PreserveSig] int AddBuffer(IMFMediaBuffer buffer);
+        [PreserveSig] int RemoveBufferByIndex(int index);
+        [PreserveSig] int RemoveAllBuffers();
+        [PreserveSig] int GetTotalLength(out int length);
+        [PreserveSig] int CopyToBuffer(IMFMediaBuffer buffer);
+    }
+
+    [ComImport, Guid("045fa593-8799-42b8-bc8d-8968c6453507"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFMediaBuffer
+    {
+        [PreserveSig] int Lock(out IntPtr buffer, out int maxLength, out int currentLength);
+        [PreserveSig] int Unlock();
+        [PreserveSig] int GetCurrentLength(out int length);
+        [PreserveSig] int SetCurrentLength(int length);
+        [PreserveSig] int GetMaxLength(out int length);
+    }
+
+    [ComImport, Guid("70ae66f2-c809-4e4f-8915-bdcb406b7993"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFSourceReader
+    {
+        [PreserveSig] int GetStreamSelection(int stream, out bool selected);
+        [PreserveSig] int SetStreamSelection(int stream, bool selected);
+        [PreserveSig] int GetNativeMediaType(int stream, int index, out IMFMediaType type);
+        [PreserveSig] int GetCurrentMediaType(int stream, out IMFMediaType type);
+        [PreserveSig] int SetCurrentMediaType(int stream, IntPtr reserved, IMFMediaType type);
+        [PreserveSig] int SetCurrentPosition(ref Guid timeFormat, ref PropVariant position);
+        [PreserveSig] int ReadSample(int stream, int controlFlags, out int actualStream, out int streamFlags,
+            out long timestamp, out IMFSample sample);
+        [PreserveSig] int Flush(int stream);
+        [PreserveSig] int GetServiceForStream(int stream, ref Guid service, ref Guid riid, out IntPtr obj);
+        [PreserveSig] int GetPresentationAttribute(int stream, ref Guid key, out PropVariant value);
+    }
+
+    // 최소 표시 영역: MFOffset 두 개(소수 부분 · 정수 부분) 다음에 SIZE
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct MFVideoArea
+    {
+        ushort fractX; short valueX;
+        ushort fractY; short valueY;
+        public int Width, Height;
+
+        public int OffsetX { get { return valueX; } }
+        public int OffsetY { get { return valueY; } }
     }
 }
