@@ -29,6 +29,12 @@ namespace VideoCapture
       get { return Environment.GetEnvironmentVariable("TELLADOR") ?? "https://talleto.pages.dev/apps/videocapture/update.json"; }
     }
 
+    // 오류 신고를 받는 곳 — IZ_REPORT_URL 이 있으면 그 주소
+    public static string ReportUrl
+    {
+      get { return Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? "https://talleto.pages.dev/apps/videocapture/report"; }
+    }
+
     public static readonly HashSet<string> VideoExts = new HashSet<string>
     {
       ".mp4", ".mov", ".m4v", ".wmv", ".avi", ".mkv", ".3gp", ".3g2", ".mts", ".m2ts", ".ts", ".webm", ".asf"
