@@ -38,7 +38,13 @@ namespace VideoCapture.Tests
       return path;
     }
 
-    // 10초, 29.97fps, 320×240 H.264
+    // 10초, 29.97fps, 320×240 H.264 (300 프레임, 프레임 k 는 k × 1001/30000 초)
     public static string H264 { get { return Make("h264.mp4", "testsrc=size=320x240:rate=30000/1001:duration=10", "-c:v libx264 -pix_fmt yuv420p"); } }
+
+    // 6초, 25fps, 256×144 VP9
+    public static string Vp9 { get { return Make("vp9.webm", "testsrc=size=256x144:rate=25:duration=6", "-c:v libvpx-vp9 -b:v 200k"); } }
+
+    // 프레임 k 의 시작 (100ns)
+    public static long H264Time(int k) { return (long)Math.Round(k * 1001 / 30000.0 * 1e7); }
   }
 }
