@@ -120,7 +120,8 @@ namespace VideoCapture
             if (k < first || !Takes(s, v.Fps, k - first)) continue;
             using (Bitmap bmp = v.ToBitmap(f))
               Imaging.Save(bmp, Path.Combine(r.Dir, FileName(video, k, s.FrameFormat)), s.FrameFormat, s.FrameQuality);
-            progress?.Invoke(++r.Saved, Math.Max(expected, r.Saved));
+            r.Saved++;
+            progress?.Invoke(r.Saved, Math.Max(expected, r.Saved));
           }
       }
       return r;
