@@ -44,7 +44,6 @@ namespace VideoCapture
         default: back = Color.White; line = Color.FromArgb(0, 103, 192); fore = AppInfo.AccentDark; break;
       }
       if (!Enabled) { back = Color.FromArgb(235, 235, 235); line = Color.FromArgb(210, 210, 210); fore = Color.FromArgb(160, 160, 160); }
-      else if (ClientRectangle.Contains(PointToClient(Cursor.Position))) back = ControlPaint.Light(back, 0.15f);
 
       Graphics g = e.Graphics;
       g.Clear(Parent != null ? Parent.BackColor : SystemColors.Control);
@@ -64,8 +63,5 @@ namespace VideoCapture
       TextRenderer.DrawText(g, Text, Font, ClientRectangle, fore,
         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
     }
-
-    protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); Invalidate(); }
-    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); Invalidate(); }
   }
 }

@@ -159,7 +159,7 @@ static HRESULT SetGUID(Obj *o, const GUID *key, const GUID *v) { return put(o, k
 #define ATTRIBUTES_VTBL                                                                          \
   QueryInterface, AddRef, Release,                                                               \
   N, N, N, N, GetUINT32, GetUINT64, N, GetGUID, N, N, N, N, GetBlob, N, N,                       \
-  N, N, N, SetUINT32, SetUINT64, N, SetGUID, N, N, N, N, N, N, N, N
+  N, N, N, SetUINT32, N, N, SetGUID, N, N, N, N, N, N, N, N
 
 static const void *const attributes_vtbl[] = { ATTRIBUTES_VTBL };
 /* IMFMediaType adds GetMajorType, IsCompressedFormat, IsEqual, GetRepresentation, FreeRepresentation */
@@ -180,25 +180,19 @@ static HRESULT Lock(Buffer *b, uint8_t **p, uint32_t *max, uint32_t *cur) {
   return S_OK;
 }
 static HRESULT Unlock(Buffer *b) { (void)b; return S_OK; }
-static HRESULT BufferLength(Buffer *b, uint32_t *len) { *len = b->len; return S_OK; }
-static const void *const buffer_vtbl[] = { QueryInterface, AddRef, Release, Lock, Unlock, BufferLength, N, BufferLength };
+static const void *const buffer_vtbl[] = { QueryInterface, AddRef, Release, Lock, Unlock, N, N, N };
 static const GUID *const buffer_iids[] = { &IID_IMFMediaBuffer, NULL };
 
 /* ---- IMFSample: one buffer, a time and a duration (100 ns) */
 typedef struct { Obj h; Buffer *buf; int64_t time, dur; } Sample;
 static void sample_destroy(Obj *o) { Release(&((Sample *)o)->buf->h); }
-static HRESULT GetSampleTime(Sample *s, int64_t *t) { *t = s->time; return S_OK; }
 static HRESULT GetSampleDuration(Sample *s, int64_t *d) { *d = s->dur; return S_OK; }
-static HRESULT GetBufferCount(Sample *s, uint32_t *n) { (void)s; *n = 1; return S_OK; }
-static HRESULT GetBuffer(Sample *s, Buffer **b) { AddRef(&s->buf->h); *b = s->buf; return S_OK; }
-static HRESULT GetBufferByIndex(Sample *s, uint32_t i, Buffer **b) { return i == 0 ? GetBuffer(s, b) : E_INVALIDARG; }
-static HRESULT GetTotalLength(Sample *s, uint32_t *n) { *n = s->buf->len; return S_OK; }
+static HRESULT ConvertToContiguousBuffer(Sample *s, Buffer **b) { AddRef(&s->buf->h); *b = s->buf; return S_OK; }
 /* after the 30 attribute slots: GetSampleFlags, SetSampleFlags, GetSampleTime, SetSampleTime,
    GetSampleDuration, SetSampleDuration, GetBufferCount, GetBufferByIndex, ConvertToContiguousBuffer,
    AddBuffer, RemoveBufferByIndex, RemoveAllBuffers, GetTotalLength, CopyToBuffer */
 static const void *const sample_vtbl[] = {
-  ATTRIBUTES_VTBL, N, N, GetSampleTime, N, GetSampleDuration, N, GetBufferCount, GetBufferByIndex,
-  GetBuffer, N, N, N, GetTotalLength, N };
+  ATTRIBUTES_VTBL, N, N, N, N, GetSampleDuration, N, N, N, ConvertToContiguousBuffer, N, N, N, N, N };
 static const GUID *const sample_iids[] = { &IID_IMFAttributes, &IID_IMFSample, NULL };
 
 /* ---- the decoders this PC "has" */
@@ -273,11 +267,6 @@ static void describe(Reader *r, Obj *t) {
   SetUINT64(t, &MT_PIXEL_ASPECT_RATIO, par.num > 0 && par.den > 0 ? pack(par.num, par.den) : pack(1, 1));
 }
 
-static HRESULT GetStreamSelection(Reader *r, uint32_t s, int32_t *on) {
-  if (s != FIRST_VIDEO_STREAM && s != (uint32_t)r->vs) return MF_E_INVALIDSTREAMNUMBER;
-  *on = r->vs >= 0;
-  return r->vs >= 0 ? S_OK : MF_E_INVALIDSTREAMNUMBER;
-}
 static HRESULT SetStreamSelection(Reader *r, uint32_t s, int32_t on) {
   (void)on;
   if (s == ALL_STREAMS) return S_OK;
@@ -415,11 +404,6 @@ static HRESULT ReadSample(Reader *r, uint32_t s, uint32_t control, uint32_t *act
   return S_OK;
 }
 
-static HRESULT Flush(Reader *r, uint32_t s) {
-  (void)s;
-  if (r->dec) avcodec_flush_buffers(r->dec);
-  return S_OK;
-}
 
 static HRESULT GetPresentationAttribute(Reader *r, uint32_t s, const GUID *key, PROPVARIANT *v) {
   if (s != MEDIASOURCE) return MF_E_ATTRIBUTENOTFOUND;
@@ -434,9 +418,8 @@ static HRESULT GetPresentationAttribute(Reader *r, uint32_t s, const GUID *key, 
 }
 
 static const void *const reader_vtbl[] = {
-  QueryInterface, AddRef, Release, GetStreamSelection, SetStreamSelection, GetNativeMediaType,
-  GetCurrentMediaType, SetCurrentMediaType, SetCurrentPosition, ReadSample, Flush, N,
-  GetPresentationAttribute };
+  QueryInterface, AddRef, Release, N, SetStreamSelection, GetNativeMediaType, GetCurrentMediaType,
+  SetCurrentMediaType, SetCurrentPosition, ReadSample, N, N, GetPresentationAttribute };
 static const GUID *const reader_iids[] = { &IID_IMFSourceReader, NULL };
 
 /* ---- exports */

@@ -15,7 +15,7 @@ namespace VideoCapture.Tests
     {
       public Window(Settings s) : base(s, Clips.H264, VideoReader.Probe(Clips.H264)) { }
 
-      public long Shown
+      public long ShownTime
       {
         get { return (long)typeof(PreviewForm).GetField("currentTime", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
       }
@@ -25,8 +25,8 @@ namespace VideoCapture.Tests
       // 보이는 프레임이 frame 이 될 때까지 창을 돌린다
       public void WaitFor(int frame)
       {
-        for (int i = 0; i < 200 && Math.Abs(Shown - Clips.H264Time(frame)) > 2; i++) { Application.DoEvents(); Thread.Sleep(20); }
-        Assert.InRange(Shown - Clips.H264Time(frame), -2, 2);
+        for (int i = 0; i < 200 && Math.Abs(ShownTime - Clips.H264Time(frame)) > 2; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.InRange(ShownTime - Clips.H264Time(frame), -2, 2);
       }
     }
 
