@@ -12,12 +12,6 @@ namespace VideoCapture.Tests
   {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "izvc-clips");
 
-    static Clips()
-    {
-      // 설정 · 확인 기록은 시험 폴더에
-      AppInfo.DataDir = NewDir("data");
-    }
-
     public static string NewDir(string name)
     {
       string d = Path.Combine(Path.GetTempPath(), "izvc-" + name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));

@@ -7,6 +7,9 @@ namespace VideoCapture.Tests
 {
   public class StartTests
   {
+    // 설정 파일은 시험마다 새 폴더에 (사용자의 설정은 건드리지 않는다)
+    public StartTests() { AppInfo.DataDir = Clips.NewDir("data"); }
+
     [Fact]
     public void OptionsChangedInTheWindowComeBackAtTheNextStart()
     {
