@@ -16,10 +16,7 @@ namespace VideoCapture
     Outline,
     Registered
   }
-}
 
-namespace VideoCapture
-{
   /// <summary>
   /// A button drawn with rounded corners in its Look; Native leaves the system drawing.
   /// </summary>
