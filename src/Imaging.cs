@@ -10,6 +10,8 @@ namespace VideoCapture
   // 그림 저장 · 용량 어림 · 오류 문구 (시트와 프레임이 같이 쓴다)
   internal static class Imaging
   {
+    static readonly ImageCodecInfo Jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+
     public static string Ext(ImgFormat f) { return f == ImgFormat.Png ? ".png" : ".jpg"; }
 
     /// <summary>
@@ -34,11 +36,10 @@ namespace VideoCapture
     public static void Save(Bitmap bmp, string path, ImgFormat f, int quality)
     {
       if (f == ImgFormat.Png) { bmp.Save(path, ImageFormat.Png); return; }
-      ImageCodecInfo jpg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
       using (var p = new EncoderParameters(1))
       {
         p.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
-        bmp.Save(path, jpg, p);
+        bmp.Save(path, Jpeg, p);
       }
     }
   }

@@ -223,7 +223,7 @@ namespace VideoCapture
         }
     }
 
-    // Media Foundation 의 COM 입구들 — 메서드 순서는 Windows SDK 헤더 그대로
+    // Media Foundation 의 COM 입구들 — 메서드 순서는 Windows SDK 헤더 그대로, 부르는 것까지만
     [ComImport, Guid("2cd2d921-c447-44a7-a13c-4adabfc247e3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IMFAttributes
     {
@@ -246,22 +246,11 @@ namespace VideoCapture
         [PreserveSig] int DeleteItem(ref Guid key);
         [PreserveSig] int DeleteAllItems();
         [PreserveSig] int SetUINT32(ref Guid key, int value);
-        [PreserveSig] int SetUINT64(ref Guid key, long value);
-        [PreserveSig] int SetDouble(ref Guid key, double value);
-        [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
-        [PreserveSig] int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
-        [PreserveSig] int SetBlob(ref Guid key, IntPtr buf, int size);
-        [PreserveSig] int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
-        [PreserveSig] int LockStore();
-        [PreserveSig] int UnlockStore();
-        [PreserveSig] int GetCount(out int count);
-        [PreserveSig] int GetItemByIndex(int index, out Guid key, IntPtr value);
-        [PreserveSig] int CopyAllItems(IMFAttributes dest);
     }
 
     /// <summary>
-    /// COM interop gives a derived interface no slots of its base, so IMFAttributes' 30 methods
-    /// are listed again before the media type's own.
+    /// COM interop gives a derived interface no slots of its base, so IMFAttributes' methods are
+    /// listed again here and in IMFSample, before the sample's own.
     /// </summary>
     [ComImport, Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IMFMediaType
@@ -288,19 +277,6 @@ namespace VideoCapture
         [PreserveSig] int SetUINT64(ref Guid key, long value);
         [PreserveSig] int SetDouble(ref Guid key, double value);
         [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
-        [PreserveSig] int SetString(ref Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
-        [PreserveSig] int SetBlob(ref Guid key, IntPtr buf, int size);
-        [PreserveSig] int SetUnknown(ref Guid key, [MarshalAs(UnmanagedType.IUnknown)] object value);
-        [PreserveSig] int LockStore();
-        [PreserveSig] int UnlockStore();
-        [PreserveSig] int GetCount(out int count);
-        [PreserveSig] int GetItemByIndex(int index, out Guid key, IntPtr value);
-        [PreserveSig] int CopyAllItems(IMFAttributes dest);
-        [PreserveSig] int GetMajorType(out Guid major);
-        [PreserveSig] int IsCompressedFormat(out bool compressed);
-        [PreserveSig] int IsEqual(IMFMediaType type, out int flags);
-        [PreserveSig] int GetRepresentation(Guid representation, out IntPtr data);
-        [PreserveSig] int FreeRepresentation(Guid representation, IntPtr data);
     }
 
     [ComImport, Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -345,11 +321,6 @@ namespace VideoCapture
         [PreserveSig] int GetBufferCount(out int count);
         [PreserveSig] int GetBufferByIndex(int index, out IMFMediaBuffer buffer);
         [PreserveSig] int ConvertToContiguousBuffer(out IMFMediaBuffer buffer);
-        [PreserveSig] int AddBuffer(IMFMediaBuffer buffer);
-        [PreserveSig] int RemoveBufferByIndex(int index);
-        [PreserveSig] int RemoveAllBuffers();
-        [PreserveSig] int GetTotalLength(out int length);
-        [PreserveSig] int CopyToBuffer(IMFMediaBuffer buffer);
     }
 
     [ComImport, Guid("045fa593-8799-42b8-bc8d-8968c6453507"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -357,9 +328,6 @@ namespace VideoCapture
     {
         [PreserveSig] int Lock(out IntPtr buffer, out int maxLength, out int currentLength);
         [PreserveSig] int Unlock();
-        [PreserveSig] int GetCurrentLength(out int length);
-        [PreserveSig] int SetCurrentLength(int length);
-        [PreserveSig] int GetMaxLength(out int length);
     }
 
     [ComImport, Guid("70ae66f2-c809-4e4f-8915-bdcb406b7993"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -53,7 +53,6 @@ static const GUID IID_IMFMediaType = {0x44ae0fa8, 0xea31, 0x4109, {0x8d, 0x2e, 0
 static const GUID IID_IMFSourceReader = {0x70ae66f2, 0xc809, 0x4e4f, {0x89, 0x15, 0xbd, 0xcb, 0x40, 0x6b, 0x79, 0x93}};
 static const GUID IID_IMFSample = {0xc40a00f2, 0xb93a, 0x4d80, {0xae, 0x8c, 0x5a, 0x1c, 0x63, 0x4f, 0x58, 0xe4}};
 static const GUID IID_IMFMediaBuffer = {0x045fa593, 0x8799, 0x42b8, {0xbc, 0x8d, 0x89, 0x68, 0xc6, 0x45, 0x35, 0x07}};
-static const GUID IID_IMFActivate = {0x7fee9e9a, 0x4a89, 0x47a6, {0x89, 0x9c, 0xb6, 0xa5, 0x3a, 0x70, 0xfb, 0x67}};
 
 static const GUID MT_MAJOR_TYPE = {0x48eba18e, 0xf8c9, 0x4687, {0xbf, 0x11, 0x0a, 0x74, 0xc9, 0xf9, 0x6a, 0x8f}};
 static const GUID MT_SUBTYPE = {0xf7e34c9a, 0x42e8, 0x4714, {0xb7, 0x4b, 0xcb, 0x29, 0xd7, 0x2c, 0x35, 0xe5}};
@@ -166,7 +165,6 @@ static const void *const attributes_vtbl[] = { ATTRIBUTES_VTBL };
 static const void *const mediatype_vtbl[] = { ATTRIBUTES_VTBL, N, N, N, N, N };
 static const GUID *const attributes_iids[] = { &IID_IMFAttributes, NULL };
 static const GUID *const mediatype_iids[] = { &IID_IMFAttributes, &IID_IMFMediaType, NULL };
-static const GUID *const activate_iids[] = { &IID_IMFAttributes, &IID_IMFActivate, NULL };
 
 static Obj *new_mediatype(void) { return newobj(sizeof(Obj), mediatype_vtbl, mediatype_iids, NULL); }
 
@@ -492,7 +490,7 @@ HRESULT MFTEnumEx(GUID category, uint32_t flags, const TypeInfo *in, const TypeI
   if (id == AV_CODEC_ID_NONE || !decoder_for(id)) return S_OK;
   *acts = malloc(sizeof(Obj *));   /* freed by the caller with CoTaskMemFree: free() here */
   if (!*acts) return E_OUTOFMEMORY;
-  if (!((*acts)[0] = newobj(sizeof(Obj), attributes_vtbl, activate_iids, NULL))) { free(*acts); *acts = NULL; return E_OUTOFMEMORY; }
+  if (!((*acts)[0] = newobj(sizeof(Obj), attributes_vtbl, attributes_iids, NULL))) { free(*acts); *acts = NULL; return E_OUTOFMEMORY; }
   *count = 1;
   return S_OK;
 }
