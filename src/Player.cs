@@ -75,7 +75,7 @@ namespace VideoCapture
           long? seek; long from; int dir; bool playing;
           lock (gate)
           {
-            while (Idle && !play) Monitor.Wait(gate);
+            while (Idle && !play && !shownPlay) Monitor.Wait(gate);   // 멈춤은 알린 뒤에 잔다
             if (stop) return;
             seek = seekTo; from = stepTime; dir = stepDir; playing = play;
             seekTo = null; stepDir = 0;
@@ -92,6 +92,7 @@ namespace VideoCapture
               clock.Reset();
               continue;
             }
+            if (!playing) continue;
             // 재생: 제 속도로 다음 프레임
             if (next == null) next = v.ReadNext();
             if (next == null)

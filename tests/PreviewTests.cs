@@ -20,6 +20,11 @@ namespace VideoCapture.Tests
         get { return (long)typeof(PreviewForm).GetField("currentTime", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
       }
 
+      public string PlayText
+      {
+        get { return ((Control)typeof(PreviewForm).GetField("btnPlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this)).Text; }
+      }
+
       public void Press(Keys k) { var m = new Message(); ProcessCmdKey(ref m, k); }
 
       // 보이는 프레임이 frame 이 될 때까지 창을 돌린다
@@ -88,9 +93,39 @@ namespace VideoCapture.Tests
         f.WaitFor(299);
         // 1초 남짓을 제 속도로
         Assert.InRange((DateTime.Now - started).TotalSeconds, 0.7, 3);
-        var btn = (Control)typeof(PreviewForm).GetField("btnPlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-        Pump(() => btn.Text == "▶");
-        Assert.Equal("▶", btn.Text);
+        Pump(() => f.PlayText == "▶");
+        Assert.Equal("▶", f.PlayText);
+        f.Close();
+      }
+    }
+
+    static void Wait(double seconds)
+    {
+      var end = DateTime.Now.AddSeconds(seconds);
+      Pump(() => DateTime.Now > end);
+    }
+
+    [Fact]
+    public void PauseShowsPlayAndPlayGoesOnFromWhereItStopped()
+    {
+      using (var f = new Window(new Settings()))
+      {
+        f.Show();
+        f.WaitFor(0);
+        f.Press(Keys.Space);
+        Pump(() => f.PlayText == "⏸");
+        Wait(0.5);
+        f.Press(Keys.Space);
+        Pump(() => f.PlayText == "▶");
+        Assert.Equal("▶", f.PlayText);
+        Wait(2);
+        long paused = f.ShownTime;
+        f.Press(Keys.Space);
+        Wait(0.5);
+        f.Press(Keys.Space);
+        Wait(0.3);
+        // 멈춘 2초는 재생 시간이 아니다
+        Assert.InRange(f.ShownTime - paused, 0, 15000000);
         f.Close();
       }
     }
