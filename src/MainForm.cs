@@ -1397,11 +1397,14 @@ namespace VideoCapture
             }
 
             // 정보를 아직 읽는 중이면 잠시 기다린 뒤 만든다 (누르자마자 '못 엽니다'가 나오지 않도록)
+            // 기다리는 동안은 단추를 꺼서 두 번째 실행이 시작되지 않게 한다
             if (jobs.Any(j => j.Info == null))
             {
                 status.Text = "동영상 정보를 읽는 중입니다…";
+                btnGo.Enabled = false;
                 for (int i = 0; i < 100 && jobs.Any(j => j.Info == null); i++)
                     await Task.Delay(100);
+                btnGo.Enabled = true;
             }
             var todo = jobs.Where(j => j.Openable).ToList();
             if (todo.Count == 0)

@@ -362,7 +362,7 @@ namespace VideoCapture
                     if (player != null) { player.SetPlaying(false); player.SeekTo(Math.Max(0L, currentTime - TimeSpan.TicksPerSecond)); }
                     return true;
                 case Keys.Right | Keys.Shift:
-                    if (player != null) { player.SetPlaying(false); player.SeekTo(Math.Min(info.Duration - 1, currentTime + TimeSpan.TicksPerSecond)); }
+                    if (player != null) { player.SetPlaying(false); player.SeekTo(Math.Max(0L, Math.Min(info.Duration - 1, currentTime + TimeSpan.TicksPerSecond))); }
                     return true;
                 case Keys.Space: TogglePlay(); return true;
                 case Keys.S: SaveScene(); return true;

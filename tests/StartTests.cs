@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -41,6 +44,31 @@ namespace VideoCapture.Tests
       Settings s = Settings.Load();
       Assert.Equal(4, s.Cols);
       Assert.Equal("", s.SheetDir);
+    }
+
+    [Fact]
+    public void GoPressedTwiceWhileReadingMakesOneRun()
+    {
+      string dir = Clips.NewDir("out");
+      var s = new Settings { SheetSave = SaveMode.Fixed, SheetDir = dir, OpenFolder = false };
+      // 프로그램처럼 await 뒤가 창의 스레드로 돌아오게 한다
+      SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+      using (var f = new MainForm(s, new[] { Clips.H264 }))
+      {
+        Func<string, object> field = name => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        var jobs = (System.Collections.IList)field("jobs");
+        var go = (Button)field("btnGo");
+        // 목록에 들어온 바로 그때 (정보를 읽기 전에) 두 번 누른다. 파일은 창을 만들 때 벌써 들어왔을 수도 있다
+        bool pressed = false;
+        EventHandler press = (o, e) => { if (jobs.Count == 1 && !pressed) { pressed = true; go.PerformClick(); go.PerformClick(); } };
+        ((ToolStripStatusLabel)field("status")).TextChanged += press;
+        f.Show();
+        press(null, null);
+        for (int i = 0; i < 1500 && ((bool)field("running") || Directory.GetFiles(dir).Length == 0); i++) { Application.DoEvents(); Thread.Sleep(20); }
+        for (int i = 0; i < 100; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        f.Close();
+      }
+      Assert.Equal(new[] { "h264_sheet.jpg" }, Directory.GetFiles(dir).Select(Path.GetFileName));
     }
   }
 }
