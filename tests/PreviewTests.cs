@@ -35,7 +35,7 @@ namespace VideoCapture.Tests
       }
     }
 
-    static void Pump(Func<bool> until)
+    internal static void Pump(Func<bool> until)
     {
       for (int i = 0; i < 1500 && !until(); i++) { Application.DoEvents(); Thread.Sleep(20); }
     }
@@ -99,7 +99,7 @@ namespace VideoCapture.Tests
       }
     }
 
-    static void Wait(double seconds)
+    internal static void Wait(double seconds)
     {
       var end = DateTime.Now.AddSeconds(seconds);
       Pump(() => DateTime.Now > end);

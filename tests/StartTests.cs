@@ -64,8 +64,8 @@ namespace VideoCapture.Tests
         ((ToolStripStatusLabel)field("status")).TextChanged += press;
         f.Show();
         press(null, null);
-        for (int i = 0; i < 1500 && ((bool)field("running") || Directory.GetFiles(dir).Length == 0); i++) { Application.DoEvents(); Thread.Sleep(20); }
-        for (int i = 0; i < 100; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        PreviewTests.Pump(() => !(bool)field("running") && Directory.GetFiles(dir).Length > 0);
+        PreviewTests.Wait(2);
         f.Close();
       }
       Assert.Equal(new[] { "h264_sheet.jpg" }, Directory.GetFiles(dir).Select(Path.GetFileName));
