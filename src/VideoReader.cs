@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -12,7 +11,7 @@ namespace VideoCapture
   // 못 여는 까닭 (None = 열림)
   internal enum VideoErrorKind { None, Read, NoVideo, Unsupported, Codec, Hevc, Vp9, Av1 }
 
-  // ── 재생할 수 있는 까닭이 붙은 오류 경로: 재생과 체크에 공통으로 쓴다
+  // ── 까닭(Kind)이 붙은 동영상 오류: 정보 읽기와 재생이 같이 쓴다
   internal class VideoException : Exception
   {
     /// <summary>
@@ -105,7 +104,7 @@ namespace VideoCapture
     /// </summary>
     private VideoReader() { }
 
-    // 프로브: 파일 하나를 읽어 크기·길이·체크·오류 까닭이 있는 오류 경로를 돌려준다
+    // 프로브: 파일 하나를 읽어 크기·길이·fps·코덱을, 못 열면 오류와 그 까닭을 돌려준다
     public static VideoInfo Probe(string path)
     {
       // Probe does not throw; failures land in Error and ErrorKind. A file that opens but reports
@@ -156,8 +155,8 @@ namespace VideoCapture
       {
         // 출력 형식 변환(RGB32)을 켠다
         MF.Check(MF.MFCreateAttributes(out attrs, 1));
-        Guid gxp = MF.SOURCE_READER_ENABLE_VIDEO_PROCESSING;
-        MF.Check(attrs.SetUINT32(ref gxp, 1));
+        Guid processing = MF.SOURCE_READER_ENABLE_VIDEO_PROCESSING;
+        MF.Check(attrs.SetUINT32(ref processing, 1));
         int hr = MF.MFCreateSourceReaderFromURL(path, attrs, out v.reader);
         if (hr < 0) throw OpenError(hr);
 
@@ -211,7 +210,7 @@ namespace VideoCapture
 
         // Read before the output type is set. It is the fallback aperture when the RGB32 type has
         // none.
-        MFVideoArea? mtD = Aperture(mt); // 본래 형식 화면
+        MFVideoArea? nativeArea = Aperture(mt); // 본래 형식 화면
 
         // 출력 형식: RGB32 — 코덱이 없으면 이 단계에서 실패한다
         MF.Check(MF.MFCreateMediaType(out outType));
@@ -241,9 +240,9 @@ namespace VideoCapture
           v.stride = cur.GetUINT32(ref g, out st) >= 0 && st != 0 ? st : v.bufW * 4;
         }
         // 화면 = 출력 형식의 최소 표시 영역, 없으면 본래 형식의 것 — 틀 가장자리의 찌꺼기를 뺀다
-        MFVideoArea? mtC = Aperture(cur); // 출력 형식 화면
+        MFVideoArea? curArea = Aperture(cur); // 출력 형식 화면
         {
-          MFVideoArea? ap = mtC.HasValue ? mtC : mtD;
+          MFVideoArea? ap = curArea.HasValue ? curArea : nativeArea;
           // An aperture outside the buffer would make ToBitmap read past its rows, so it is
           // ignored and the whole buffer is used.
           if (ap.HasValue && ap.Value.Width > 0 && ap.Value.Height > 0 &&
@@ -270,9 +269,9 @@ namespace VideoCapture
         {
           // Reading one frame finds the first timestamp. Seek(0) then rewinds and clears lastEnd,
           // so callers start from the first frame.
-          using (RawFrame 시작틀 = v.ReadNext())
-            if (시작틀 != null && Math.Abs(시작틀.Time) < 600000000) // 첫 표본이 60초 안쪽일 때만 — 그 밖이면 0으로
-              v.t0 = 시작틀.Time;
+          using (RawFrame first = v.ReadNext())
+            if (first != null && Math.Abs(first.Time) < 600000000) // 첫 표본이 60초 안쪽일 때만 — 그 밖이면 0으로
+              v.t0 = first.Time;
         }
         catch { }
         v.Seek(0);
@@ -429,13 +428,13 @@ namespace VideoCapture
       // null, as if at the end.
       for (int guard = 0; guard < 1000; guard++)
       {
-        int rhr, sf;
+        int hr, sf;
         long ts;
-        rhr = reader.ReadSample(MF.MF_SOURCE_READER_FIRST_VIDEO_STREAM, 0, out _, out sf, out ts, out IMFSample s);
-        if (rhr < 0) 
+        hr = reader.ReadSample(MF.MF_SOURCE_READER_FIRST_VIDEO_STREAM, 0, out _, out sf, out ts, out IMFSample s);
+        if (hr < 0)
         {
           MF.Release(s);
-          Marshal.ThrowExceptionForHR(rhr);
+          Marshal.ThrowExceptionForHR(hr);
         }
         if ((sf & MF.READERF_ERROR) != 0)
         {
@@ -446,7 +445,7 @@ namespace VideoCapture
         // sample is converted.
         if ((sf & MF.READERF_CURRENTMEDIATYPECHANGED) != 0)
           UpdateSize();
-        
+
         if (s == null)
         {
           if ((sf & MF.READERF_ENDOFSTREAM) != 0) return null;
@@ -454,8 +453,8 @@ namespace VideoCapture
         }
         long dur;
         // A sample without a duration is assumed to last one frame at Fps.
-        long gd = s.GetSampleDuration(out dur) >= 0 && dur > 0 ? dur : FrameDur;
-        var f = new RawFrame { Time = ts - t0, Dur = gd, Sample = s };
+        long sampleDur = s.GetSampleDuration(out dur) >= 0 && dur > 0 ? dur : FrameDur;
+        var f = new RawFrame { Time = ts - t0, Dur = sampleDur, Sample = s };
         lastEnd = f.Time + f.Dur;
         return f;
       }
@@ -489,7 +488,7 @@ namespace VideoCapture
     // 시간 t 의 프레임 — 표시 시간(첫 프레임 기준)과 함께 돌려준다
     public Bitmap GrabAt(long t, out long frameTime) { return GrabAt(t, true, out frameTime); }
     public Bitmap GrabAt(long t, bool exact, out long frameTime)
-    { return GrabAt(t, exact, System.Threading.CancellationToken.None, out frameTime); }
+    { return GrabAt(t, exact, CancellationToken.None, out frameTime); }
     public Bitmap GrabAt(long t, bool exact, CancellationToken ct, out long frameTime)
     {
       if (t < 0) t = 0;
@@ -513,7 +512,7 @@ namespace VideoCapture
       RawFrame last = null;
       try
       {
-        for (int n = 0; ; n++)
+        for (;;)
         {
           ct.ThrowIfCancellationRequested();
           RawFrame f = ReadNext(); // 순서대로 읽는다
