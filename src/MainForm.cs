@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -113,7 +112,7 @@ namespace VideoCapture
 
             // This environment variable selects the starting tab. Only "0" or "1" is honoured;
             // anything else keeps the saved tab.
-            string tab = System.Environment.GetEnvironmentVariable("IZ_TEST_TAB");
+            string tab = Environment.GetEnvironmentVariable("IZ_TEST_TAB");
             if (tab == "0" || tab == "1") tabs.SelectedIndex = int.Parse(tab);
 
             AddFiles(initial);
@@ -256,7 +255,7 @@ namespace VideoCapture
             BuildFrameTab(tFrame);
             root.SizeChanged += (s, e) => FitTabs();
 
-            // ---- 맏 아래 : 로고 · 설명 · 시작/멈춤
+            // ---- 맨 아래 : 로고 · 설명 · 시작/멈춤
             var go = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, AutoSize = true, Margin = new Padding(0, 4, 0, 0) };
             go.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             go.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -1108,7 +1107,7 @@ namespace VideoCapture
                 // probeTotal.
                 if (!jobs.Contains(j)) { probeDone++; continue; }   // 정보를 읽는 동안 '목록 지우기'가 눌렸을 수 있다
                 probing++;
-                InspectLater(j, probeGen);
+                ProbeJob(j, probeGen);
             }
             // Once idle, both counters return to zero. The status line then drops its "n/total"
             // part, and the next batch counts from 1.
@@ -1143,7 +1142,7 @@ namespace VideoCapture
             return AppInfo.VideoExts.Contains(Path.GetExtension(p).ToLowerInvariant());
         }
 
-        private async void InspectLater(Job job, int gen)
+        private async void ProbeJob(Job job, int gen)
         {
             VideoInfo info;
             // Any probe exception becomes an error info. Every queued job thus ends with Info set,
@@ -1584,7 +1583,7 @@ namespace VideoCapture
             FitTabs();
             // 실행 파일이 옮겨졌으면 바로 가기를 고친다 — 창이 뜬 뒤에 한다
             BeginInvoke((Action)(() => { StartMenu.FixIfMoved(); if (!IsDisposed) RefreshMenuState(); }));
-            if (System.Environment.GetEnvironmentVariable("IZ_TEST_AUTORUN") == "1")
+            if (Environment.GetEnvironmentVariable("IZ_TEST_AUTORUN") == "1")
             {
                 // Waits up to 300 × 100 ms = 30 s while files are still being read. For the first
                 // 3 s it also waits while the list is still empty.
@@ -1592,7 +1591,7 @@ namespace VideoCapture
                 StartRun();
                 return;
             }
-            if (System.Environment.GetEnvironmentVariable("IZ_TEST_PREVIEW") == "1")
+            if (Environment.GetEnvironmentVariable("IZ_TEST_PREVIEW") == "1")
             {
                 for (int i = 0; i < 300 && (Loading || (jobs.Count == 0 && i < 30)); i++) await Task.Delay(100);
                 OpenPreview();

@@ -2,8 +2,8 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace VideoCapture
@@ -265,8 +265,8 @@ namespace VideoCapture
                 player.SeekTo(want);
                 // 고른 곳이 '보이는 그림'이 될 때까지 기다림
                 for (int i = 0; i < 80 && (current == null || Math.Abs(currentTime - want) > 1000000); i++)
-                    await System.Threading.Tasks.Task.Delay(100);
-                await System.Threading.Tasks.Task.Delay(400);
+                    await Task.Delay(100);
+                await Task.Delay(400);
                 // The form may have closed during the awaits.
                 if (IsDisposed) return;
                 if (frac != 0.37) SaveScene();   // 0.37은 옮기기만 함
@@ -405,8 +405,8 @@ namespace VideoCapture
                     old?.Dispose();
 
                     timeLabel.Text = TimeText.Format(time / (double)TimeSpan.TicksPerSecond, subsecond: true);
-                    long nf = (long)Math.Round(time / (double)TimeSpan.TicksPerSecond * (info.Fps > 0 ? info.Fps : 30));
-                    frameLabel.Text = "/ " + TimeText.Format(info.Seconds, false) + " · 프레임 " + nf.ToString("N0");
+                    long frame = (long)Math.Round(time / (double)TimeSpan.TicksPerSecond * (info.Fps > 0 ? info.Fps : 30));
+                    frameLabel.Text = "/ " + TimeText.Format(info.Seconds, false) + " · 프레임 " + frame.ToString("N0");
                     // Clamped to 1 in case a frame time runs past the stated length.
                     bar.Value = info.Duration > 0 ? Math.Min(1, time / (double)info.Duration) : 0;
                 }));

@@ -142,8 +142,8 @@ namespace VideoCapture
       // TryParse leaves k at 0 on bad input, and the range check below turns that into 1.
       float.TryParse(Environment.GetEnvironmentVariable("BRABENEX") ?? "1", NumberStyles.Float, inv, out k);
       if (k < 1f || k > 3f) k = 1f; // 시험: 실제 창 배율 (1, 1.25, 1.5, 1.75, 2)
-      Size S(int w, int j) { return new Size((int)(w * k), (int)(j * k)); }
-      Padding P(int l, int t, int r, int m) { return new Padding((int)(l * k), (int)(t * k), (int)(r * k), (int)(m * k)); }
+      Size S(int w, int h) { return new Size((int)(w * k), (int)(h * k)); }
+      Padding P(int l, int t, int r, int b) { return new Padding((int)(l * k), (int)(t * k), (int)(r * k), (int)(b * k)); }
       Font dlgFont = k == 1f ? Font : new Font(Font.FontFamily, Font.Size * k);
       using (var f = new Form
              {
